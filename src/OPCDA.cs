@@ -23,9 +23,9 @@ namespace things2opc
         [DllImport("DaSlave.dll", EntryPoint = "start", CallingConvention = CallingConvention.Cdecl)]
         public static extern void start([MarshalAs(UnmanagedType.LPArray)]byte[] task, CallbackDelegate callback);
         [DllImport("DaSlave.dll", EntryPoint = "update", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void update(string records);
+        public static extern void update([MarshalAs(UnmanagedType.LPUTF8Str)]string records);
         // 声明委托
-        public delegate void CallbackDelegate(string id, string value);
+        public delegate void CallbackDelegate([MarshalAs(UnmanagedType.LPUTF8Str)]string id, [MarshalAs(UnmanagedType.LPUTF8Str)]string value);
         // 实现一个符合此声明的方法
         public static void MyCallback(string id, string value)
         {
@@ -36,6 +36,9 @@ namespace things2opc
         /// This flag is set only after start returns.
         /// </summary>
         private static bool serverStart = false;
+
+        // Kept for as long as the native server may call back.
+        private static CallbackDelegate fun;
 
         public static void ServerStart(List<DATag> task)
         {
@@ -59,7 +62,7 @@ namespace things2opc
             byte[] values = Encoding.UTF8.GetBytes(JSONString);
 
             // MyCallback only prints each id and value to the console.
-            OPCDA.CallbackDelegate fun = new OPCDA.CallbackDelegate(OPCDA.MyCallback);
+            fun = new OPCDA.CallbackDelegate(OPCDA.MyCallback);
 
             OPCDA.start(values, fun);
             // Assumes the static Form1.form1 instance already exists.

@@ -19,7 +19,9 @@ namespace things2opc
 
         private static bool serverStart;
 
-        public delegate void CallbackDelegate(string id, string value);
+        private static CallbackDelegate callback;
+
+        public delegate void CallbackDelegate([MarshalAs(UnmanagedType.LPUTF8Str)]string id, [MarshalAs(UnmanagedType.LPUTF8Str)]string value);
 
         public static void MyCallback(String id, String value)
         {
@@ -44,7 +46,7 @@ namespace things2opc
             setting.task = task;
             String json = JsonConvert.SerializeObject(setting);
             byte[] bytes = Encoding.UTF8.GetBytes(json);
-            CallbackDelegate callback = new CallbackDelegate(MyCallback);
+            callback = new CallbackDelegate(MyCallback);
             start(bytes, callback);
             Form1.form1.dataGridViewAddText("OPC UA服务启动，端口号为" + port);
             serverStart = true;
