@@ -1,12 +1,10 @@
 /*
  * Stand-in for the native OPC servers DaSlave.dll and UaSlave.dll, which can't be had here. The
  * build compiles it twice, with NAME set to each, into libDaSlave.so and libUaSlave.so. It serves
- * no OPC client: start prints the config it is given and keeps the callback, update prints the
+ * no OPC client, so it never calls back: start prints the config it is given, update prints the
  * records.
  */
 #include <stdio.h>
-
-static void *callback;
 
 /* The arrays arrive with no length and no ending zero: stop after the outer JSON object or array. */
 static int json_length(const char *s)
@@ -31,7 +29,6 @@ static int json_length(const char *s)
 
 void start(const char *task, void *cb)
 {
-	callback = cb;
 	printf("%s started: %.*s\n", NAME, json_length(task), task);
 	fflush(stdout);
 }
