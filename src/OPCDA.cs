@@ -4,7 +4,6 @@
  * flag links the steps: createDA fills the list, ServerStart passes it to the server and sets the
  * flag, and UpdateData passes records on only once the flag is set.
  */
-using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -21,7 +20,7 @@ namespace things2opc
         /// back through the callback.
         /// </summary>
         [DllImport("DaSlave.dll", EntryPoint = "start", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void start([MarshalAs(UnmanagedType.LPArray)]byte[] task, CallbackDelegate callback);
+        public static extern void start([MarshalAs(UnmanagedType.LPArray)]byte[] config, CallbackDelegate callback);
         [DllImport("DaSlave.dll", EntryPoint = "update", CallingConvention = CallingConvention.Cdecl)]
         public static extern void update([MarshalAs(UnmanagedType.LPUTF8Str)]string records);
         // 声明委托
@@ -38,7 +37,7 @@ namespace things2opc
         private static bool serverStart = false;
 
         // Kept for as long as the native server may call back.
-        private static CallbackDelegate fun;
+        private static CallbackDelegate callback;
 
         public static void ServerStart(List<DATag> task)
         {
@@ -51,20 +50,20 @@ namespace things2opc
                 description = "VALNORO Gateway OPC DA",
             };
 
-            OPCDAConfig OPCDAConfig = new OPCDAConfig()
+            OPCDAConfig opcdaConfig = new OPCDAConfig()
             {
                 config = daConfig,
                 task = task
             };
 
-            string JSONString = JsonConvert.SerializeObject(OPCDAConfig);
+            string json = JsonConvert.SerializeObject(opcdaConfig);
 
-            byte[] values = Encoding.UTF8.GetBytes(JSONString);
+            byte[] bytes = Encoding.UTF8.GetBytes(json);
 
             // MyCallback only prints each id and value to the console.
-            fun = new OPCDA.CallbackDelegate(OPCDA.MyCallback);
+            callback = new CallbackDelegate(MyCallback);
 
-            OPCDA.start(values, fun);
+            start(bytes, callback);
             // Assumes the static Form1.form1 instance already exists.
             Form1.form1.dataGridViewAddText("OPC DA服务启动");
             serverStart = true;
@@ -107,7 +106,7 @@ namespace things2opc
                         {
                             foreach (dynamic item in device["children"])
                             {
-                                DATag dATag = new DATag()
+                                DATag daTag = new DATag()
                                 {
                                     id = device["name"] + "." + item["name"],
                                     dataType = "float",
@@ -115,16 +114,16 @@ namespace things2opc
 
                                 // Appends to the caller's list without checking for duplicates, so
                                 // calling this twice adds each tag twice.
-                                tags.Add(dATag);
+                                tags.Add(daTag);
                             }
 
-                        };
+                        }
                     }
                 }
                 else
                 {
-                    string text4 = dynamicObj["message"];
-                    MessageBox.Show(text4);
+                    string message = dynamicObj["message"];
+                    MessageBox.Show(message);
                 }
             } 
         }
