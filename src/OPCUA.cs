@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
@@ -12,7 +11,7 @@ namespace things2opc
     public class OPCUA
     {
         [DllImport("UaSlave.dll", EntryPoint = "start", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void start(byte[] task, OPCUA.CallbackDelegate callback);
+        public static extern void start(byte[] config, CallbackDelegate callback);
 
         [DllImport("UaSlave.dll", EntryPoint = "update", CallingConvention = CallingConvention.Cdecl)]
         public static extern void update(byte[] records);
@@ -64,11 +63,11 @@ namespace things2opc
         public static void createUA(string token, float gatewayId, List<UADevice> devices)
         {
             Http http = new Http();
-            Dictionary<string, string> parameters1 = new Dictionary<string, string>();
-            parameters1.Add("gatewayId", gatewayId.ToString());
-            Dictionary<string, string> headers1 = new Dictionary<string, string>();
-            headers1.Add("token", token);
-            String resultString = http.Post("http://edge-api.example/edge-data/data/getTagsTreeByGateway", headers1, parameters1);
+            Dictionary<string, string> parameters = new Dictionary<string, string>();
+            parameters.Add("gatewayId", gatewayId.ToString());
+            Dictionary<string, string> headers = new Dictionary<string, string>();
+            headers.Add("token", token);
+            String resultString = http.Post("http://edge-api.example/edge-data/data/getTagsTreeByGateway", headers, parameters);
             if (resultString != "")
             {
                 dynamic result = JsonConvert.DeserializeObject(resultString);
@@ -77,27 +76,26 @@ namespace things2opc
                     {
                         foreach (var device in result["data"])
                         {
-                            UADevice task;
+                            UADevice uaDevice;
                             if (device["name"] != "system")
                             {
-                                task = new UADevice();
-                                task.id = device["name"];
-                                task.name = device["name"];
-                                task.description = device["name"];
-                                task.tags = new List<UATag>();
+                                uaDevice = new UADevice();
+                                uaDevice.id = device["name"];
+                                uaDevice.name = device["name"];
+                                uaDevice.description = device["name"];
+                                uaDevice.tags = new List<UATag>();
 
                                 foreach (var tag in device["children"])
                                 {
-                                    UATag tag2 = new UATag();
-                                    tag2.id = device["name"] + "." + tag["name"];
-                                    tag2.deviceCode = device["name"];
-                                    tag2.tagCode = tag["name"];
-                                    tag2.name = tag["name"];
-                                    tag2.dataType = "float";
-                                    UATag tag3 = tag2;
-                                    task.tags.Add(tag3);
+                                    UATag uaTag = new UATag();
+                                    uaTag.id = device["name"] + "." + tag["name"];
+                                    uaTag.deviceCode = device["name"];
+                                    uaTag.tagCode = tag["name"];
+                                    uaTag.name = tag["name"];
+                                    uaTag.dataType = "float";
+                                    uaDevice.tags.Add(uaTag);
                                 }
-                                devices.Add(task);
+                                devices.Add(uaDevice);
                             }
                         }
                     }
