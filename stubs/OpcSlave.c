@@ -27,9 +27,9 @@ static int json_length(const char *s)
 	return i;
 }
 
-void start(const char *task, void *cb)
+void start(const char *config, void *cb)
 {
-	printf("%s started: %.*s\n", NAME, json_length(task), task);
+	printf("%s started: %.*s\n", NAME, json_length(config), config);
 	fflush(stdout);
 }
 
